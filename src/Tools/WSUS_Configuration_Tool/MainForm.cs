@@ -103,7 +103,7 @@ public class MainForm : Form
         else if (Utilities.ConfirmPrinergyServer())
         {
             _updateMode = Utilities.GetUpdateMode();
-            if (_updateMode == UpdateMode.unset)
+            if (_updateMode == UpdateMode.not_velneto)
             {
                 updatesStatusLabel.Text = UIStrings.CONFIG_MESSAGE_NOT_VELNETO + "\n\n" + UIStrings.CHANGE_SETTINGS_MESSAGE;
             }
