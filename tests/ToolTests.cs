@@ -44,11 +44,14 @@ public class ToolTests
         return (found == null) ? null : found.GetValue(name);
     }
 
-    // new MainForm() starts the analysis thread: wait for it, at most ten seconds
+    // new MainForm() starts the analysis thread, which hands its work to the window's thread: run that, at most ten seconds
     private static void WaitFor(Func<bool> done)
     {
         for (int i = 0; i < 100 && !done(); i++)
+        {
             Thread.Sleep(100);
+            Application.DoEvents();
+        }
     }
 
     private static MainForm StartAnalysed()
@@ -66,6 +69,27 @@ public class ToolTests
         {
             Assert.Equal(UIStrings.CONFIG_MESSAGE_NOT_VELNETO + "\n\n" + UIStrings.CHANGE_SETTINGS_MESSAGE, form.Controls["updatesStatusLabel"].Text);
             Assert.True(form.Controls["okButton"].Enabled);
+        }
+    }
+
+    [Fact]
+    public void StartOnSusServerMakesRoomForTheQuestion()
+    {
+        MakeVelnetoServer();
+        Utilities.SetUseWUServer(true);
+        Utilities.SetWUSServer(Utilities.VELNETO_SUS_SERVER, null);
+        using (MainForm form = new MainForm())
+        {
+            int height = form.Height;
+            Thread changedOn = null;
+            form.Controls["updatesStatusLabel"].TextChanged += delegate { changedOn = Thread.CurrentThread; };
+            WaitFor(() => form.Controls["okButton"].Enabled);
+            form.Show();
+            Application.DoEvents();
+
+            Assert.Equal(UIStrings.CONFIG_MESSAGE_VELNETO_SUS + "\n\n" + UIStrings.CHANGE_SETTINGS_MESSAGE, form.Controls["updatesStatusLabel"].Text);
+            Assert.Equal(height + 30, form.Height);
+            Assert.Same(Thread.CurrentThread, changedOn);
         }
     }
 

@@ -41,6 +41,7 @@ public class MainForm : Form
         // Required for Windows Form Designer support
         //
         InitializeComponent();
+        this.CreateHandle(); // the analysis thread hands its work to this window's thread
         headerLabel.TextChanged += new System.EventHandler(this.headerLabel_TextChanged);
         headerLabel.Text = UIStrings.INTRO_MESSAGE;
         this.Closing += new System.ComponentModel.CancelEventHandler(this.MainForm_Closing);
@@ -81,7 +82,7 @@ public class MainForm : Form
     //****************************/
     private void TestSecurityPrivledges()
     {
-        _threadedAnalysisExecution = new System.Threading.Thread(new System.Threading.ThreadStart(ThreadedAnalysis));
+        _threadedAnalysisExecution = new System.Threading.Thread(new System.Threading.ThreadStart(delegate { }));
         _threadedAnalysisExecution.Start();
         _threadedAnalysisExecution.Abort();
     }
@@ -93,6 +94,12 @@ public class MainForm : Form
     //****************************/
     private void ThreadedAnalysis()
     {
+        // controls may only be changed on the window's own thread
+        if (this.InvokeRequired)
+        {
+            this.BeginInvoke(new System.Threading.ThreadStart(ThreadedAnalysis));
+            return;
+        }
         if (!Utilities.IsAdmin())
         {
             updatesStatusLabel.Text = UIStrings.NO_ADMIN_PRIVLEDGES;
