@@ -70,12 +70,12 @@ namespace WSUS_Configuration_Tool
 		public static bool ConfirmPrinergyServer()
 		{
 			string systemDrive = Environment.GetEnvironmentVariable(SYSTEM_DRIVE);
-			DirectoryInfo printergyWorkflow = new DirectoryInfo(systemDrive + PRINERGY_SYS);
-			if (printergyWorkflow.Exists) return true;
+			DirectoryInfo prinergyWorkflow = new DirectoryInfo(systemDrive + PRINERGY_SYS);
+			if (prinergyWorkflow.Exists) return true;
 
-			RegistryKey printergyKey = Registry.LocalMachine;
-			printergyKey = printergyKey.OpenSubKey(WORKFLOW_KEY);
-			if (printergyKey == null) return false;
+			RegistryKey prinergyKey = Registry.LocalMachine;
+			prinergyKey = prinergyKey.OpenSubKey(WORKFLOW_KEY);
+			if (prinergyKey == null) return false;
 
 			return (Environment.GetEnvironmentVariable(ARAXI_ENVIRONMENT) != null);
 		}
