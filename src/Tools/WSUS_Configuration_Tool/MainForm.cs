@@ -186,13 +186,12 @@ public class MainForm : Form
         OperatingSystem operatingSystem = Environment.OSVersion;
         if (operatingSystem.Platform == PlatformID.Win32NT && operatingSystem.Version.Major == 5)
         {
-            Process process = new System.Diagnostics.Process();
             if (operatingSystem.Version.Minor == 0)
-                process = Process.Start("wuaucpl.cpl",""); // actually, no specific automatic update toggle in windows 2000. launches control panel at least
+                Process.Start("wuaucpl.cpl",""); // actually, no specific automatic update toggle in windows 2000. launches control panel at least
             else if (operatingSystem.Version.Minor == 2)
-                process = Process.Start("sysdm.cpl","0,4");
+                Process.Start("sysdm.cpl","0,4");
             else if (operatingSystem.Version.Minor == 1)
-                process = Process.Start("sysdm.cpl","0,5");
+                Process.Start("sysdm.cpl","0,5");
         }
     }
     private void closeButton_Click(object sender, System.EventArgs e)
